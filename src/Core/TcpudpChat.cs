@@ -15,6 +15,7 @@ public class TcpudpChat
     public IPEndPoint remoteIpEndPoint = new IPEndPoint(IPAddress.Any, 9876);
     
     public static string PeerId { get; set; } = "garrivan-peer1";
+    public static string BroadcastAddress { get; set; } = Environment.GetEnvironmentVariable("BROADCAST_ADDRESS") ?? "172.31.255.255";
     private static byte[] discoveryResponse;
     private static byte[] discoveryBroadcast;
     private static TcpudpChat singletonInstance = null;
@@ -57,7 +58,7 @@ public class TcpudpChat
             // Sending UDP broadcast
             udpBroadcast.EnableBroadcast = true;
             udpBroadcast.Send(discoveryBroadcast,discoveryBroadcast.Length,
-                new IPEndPoint(IPAddress.Parse("172.31.255.255"), 9876));
+                new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876));
           
             Thread worker = new Thread(() => {
                 StartServer();
@@ -97,7 +98,7 @@ public class TcpudpChat
                         Console.WriteLine($"--- Sending data to broadcast ---");
                         Console.WriteLine($"{discoveryBroadcast} Line 68");
                         udpBroadcast.Send(discoveryBroadcast,discoveryBroadcast.Length,
-                            new IPEndPoint(IPAddress.Parse("172.31.255.255"), 9876));
+                            new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876));
 
                         int numProcessors = 10;
                         var threads = new Thread[numProcessors];
@@ -128,7 +129,7 @@ public class TcpudpChat
     private async Task waitForBroadcastResponses()
     {
         // wait for response 
-        IPEndPoint remoteIpEndPoint = new IPEndPoint(IPAddress.Parse("172.31.255.255"), 9876);
+        IPEndPoint remoteIpEndPoint = new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876);
         byte[] receivedData = udpBroadcast.Receive(ref remoteIpEndPoint);
         Console.WriteLine($"Received on Status from {remoteIpEndPoint} : {Encoding.ASCII.GetString(receivedData, 0, receivedData.Length)} Line 74");
                                     
