@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json.Nodes;
 using Alpha4;
 
 namespace Alpha4;
@@ -57,6 +58,7 @@ public class TcpudpChat
             //set broadcast enable
             // Sending UDP broadcast
             udpBroadcast.EnableBroadcast = true;
+            udpListener.Client.ReceiveTimeout = 5000;
             udpBroadcast.Send(discoveryBroadcast,discoveryBroadcast.Length,
                 new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876));
           
@@ -89,6 +91,11 @@ public class TcpudpChat
                     udpServer.Send(discoveryResponse,discoveryResponse.Length, remoteIpEndPoint);
                     
                     Console.WriteLine($"Found: {_ipEndPoints.Count()} Endpoints");
+                }
+                catch(Exception e)
+                {
+                    Console.WriteLine($"timeout: {e}");
+                }
 
                     if (stopwatch.ElapsedMilliseconds > 5000)
                     {
@@ -113,11 +120,6 @@ public class TcpudpChat
                         
                         stopwatch.Restart();
                     }
-                }
-                catch(Exception e)
-                {
-                    Console.WriteLine($"timeout: {e}");
-                }
             }
         }
         catch(Exception e)
@@ -171,6 +173,13 @@ public class TcpudpChat
 
         try
         {
+            JsonNode received = JsonNode.Parse(receivedMessage);
+            if ((string)received["command"] == "new_message")
+            {
+                JsonNode history = JsonNode.Parse(Messages.Value);
+                history["messages"][(string)received["message_id"]] = new JsonObject { ["message"] = (string)received["message"] };
+                Messages.Value = history.ToJsonString();
+            }
             byte[] response = Encoding.ASCII.GetBytes(Messages.Value);
         
             Console.WriteLine($"**********TCP data sent status ok**********");
@@ -232,12 +241,8 @@ public class TcpudpChat
         foreach (IPEndPoint endpoint in _ipEndPoints)
         {
             var tcpClient = new TcpClient();
-            tcpClient.Connect(endpoint);
+            tcpClient.Connect(endpoint.Address, 9876);
             using var stream = tcpClient.GetStream();
-            byte[] buffer = new byte[1024];
-            int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
-            string receivedMessage = Encoding.ASCII.GetString(buffer, 0, bytesRead);
-            Console.WriteLine("Received: " + receivedMessage);
 
             try
             {
@@ -247,6 +252,10 @@ public class TcpudpChat
                 Console.WriteLine(e);
                 throw;
             }
+            byte[] buffer = new byte[1024];
+            int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
+            string receivedMessage = Encoding.ASCII.GetString(buffer, 0, bytesRead);
+            Console.WriteLine("Received: " + receivedMessage);
         }
     }
     
