@@ -41,7 +41,7 @@ internal class Program {
         .WithName("sendMessage")
         .WithOpenApi();
 
-        Host.CreateDefaultBuilder(args).ConfigureWebHostDefaults(webBuilder => webBuilder.UseUrls("http://*:80"));
+        if (app.Configuration["urls"] == null) app.Urls.Add("http://*:80");
 
         app.Run();
 

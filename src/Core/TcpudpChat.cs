@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Alpha4;
 
@@ -59,6 +60,7 @@ public class TcpudpChat
             // Sending UDP broadcast
             udpBroadcast.EnableBroadcast = true;
             udpListener.Client.ReceiveTimeout = 5000;
+            udpBroadcast.Client.ReceiveTimeout = 5000;
             udpBroadcast.Send(discoveryBroadcast,discoveryBroadcast.Length,
                 new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876));
           
@@ -183,7 +185,7 @@ public class TcpudpChat
             byte[] response = Encoding.ASCII.GetBytes(Messages.Value);
         
             Console.WriteLine($"**********TCP data sent status ok**********");
-            stream.WriteAsync(response, 0, response.Length);
+            await stream.WriteAsync(response, 0, response.Length);
             
         } catch(Exception e)
         {
@@ -215,8 +217,14 @@ public class TcpudpChat
             byte[] buffer = new byte[1024];
             int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
             string receivedMessage = Encoding.ASCII.GetString(buffer, 0, bytesRead);
+            while (bytesRead > 0)
+            {
+                bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
+                receivedMessage += Encoding.ASCII.GetString(buffer, 0, bytesRead);
+            }
             
             Console.WriteLine(receivedMessage);
+            JsonNode.Parse(receivedMessage)["messages"].AsObject();
             Messages.Value = receivedMessage;
 
         }
@@ -235,27 +243,25 @@ public class TcpudpChat
         DateTimeOffset now = DateTimeOffset.UtcNow;
         long unixTimestampMilliseconds = now.ToUnixTimeMilliseconds();
 
-        byte[] response = Encoding.ASCII.GetBytes($"{{\"command\":\"new_message\",\"message_id\":\"" + unixTimestampMilliseconds + "\",\"message\":\"" +message+ "\"}");
+        byte[] response = Encoding.ASCII.GetBytes($"{{\"command\":\"new_message\",\"message_id\":\"" + unixTimestampMilliseconds + "\",\"message\":" + JsonSerializer.Serialize(message) + "}");
         
         Console.WriteLine($"**********TCP data message privin zprava garrivan**********");
-        foreach (IPEndPoint endpoint in _ipEndPoints)
+        foreach (IPEndPoint endpoint in _ipEndPoints.ToList())
         {
-            var tcpClient = new TcpClient();
-            tcpClient.Connect(endpoint.Address, 9876);
-            using var stream = tcpClient.GetStream();
-
+            using var tcpClient = new TcpClient();
             try
             {
+                tcpClient.Connect(endpoint.Address, 9876);
+                using var stream = tcpClient.GetStream();
                 await stream.WriteAsync(response, 0, response.Length);
+                byte[] buffer = new byte[1024];
+                int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
+                string receivedMessage = Encoding.ASCII.GetString(buffer, 0, bytesRead);
+                Console.WriteLine("Received: " + receivedMessage);
             } catch(Exception e)
             {
                 Console.WriteLine(e);
-                throw;
             }
-            byte[] buffer = new byte[1024];
-            int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
-            string receivedMessage = Encoding.ASCII.GetString(buffer, 0, bytesRead);
-            Console.WriteLine("Received: " + receivedMessage);
         }
     }
     

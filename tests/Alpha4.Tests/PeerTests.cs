@@ -34,6 +34,10 @@ public class PeerFixture : IDisposable
 
     public string Output { get { lock (_output) return _output.ToString(); } }
 
+    /// <summary>Threads of the peer itself, the child that dotnet run starts (Linux).</summary>
+    public int AppThreads => Process.GetProcessById(int.Parse(Directory.GetDirectories($"/proc/{_process.Id}/task")
+        .Select(task => File.ReadAllText(task + "/children").Trim()).First(children => children != "").Split(' ')[0])).Threads.Count;
+
     public void Dispose()
     {
         _process.Kill(entireProcessTree: true);
@@ -87,23 +91,34 @@ public class PeerTests : IClassFixture<PeerFixture>
     public void PeerBroadcastsEveryFiveSecondsAndSendsTcpHelloToWhoAnswers()
     {
         int from = _peer.Output.Length;
-        Thread.Sleep(12000);
+        int Broadcasts() => _peer.Output.Substring(from).Split("--- Sending data to broadcast ---").Length - 1;
+        Assert.True(SpinWait.SpinUntil(() => Broadcasts() >= 1, 7000), _peer.Output.Substring(from));
+        Thread.Sleep(1000);
+        int threads = _peer.AppThreads;
+        Assert.True(SpinWait.SpinUntil(() => Broadcasts() >= 3, 12000), _peer.Output.Substring(from));
+        Thread.Sleep(1000);
         string window = _peer.Output.Substring(from);
 
         int firstBroadcast = window.IndexOf("--- Sending data to broadcast ---");
-        Assert.True(firstBroadcast >= 0 && window.IndexOf("--- Sending data to broadcast ---", firstBroadcast + 1) > 0, window);
         Assert.Contains("Received Tcp: Line 116 {\"command\":\"hello\"", window.Substring(firstBroadcast));
+        // the threads that wait for answers to one round end before the next rounds: they do not pile up
+        Assert.True(_peer.AppThreads < threads + 9, $"{threads} threads, then {_peer.AppThreads}");
     }
 
     [Fact]
     public async Task SentMessagesReachThisPeerAndStandSideBySide()
     {
-        string first = "first words " + Guid.NewGuid().ToString("N");
-        string second = "second words " + Guid.NewGuid().ToString("N");
+        string first = "first words " + new string('a', 600) + Guid.NewGuid().ToString("N");
+        string second = "second \"quoted\" words \\ \u00e9t\u00e9 " + new string('b', 600) + Guid.NewGuid().ToString("N");
 
         Assert.True((await _peer.Http.PostAsync("/sendMessage?message=" + Uri.EscapeDataString(first), null)).IsSuccessStatusCode);
         await WaitForMessages(first);
         Assert.True((await _peer.Http.PostAsync("/sendMessage?message=" + Uri.EscapeDataString(second), null)).IsSuccessStatusCode);
+        await WaitForMessages(first, second);
+        // the next history fetch, longer than one read, keeps both
+        int from = _peer.Output.Length;
+        int Fetched() { int hello = _peer.Output.IndexOf("Sending TCP Hello...", from); return hello > 0 ? _peer.Output.IndexOf("TEST END TCP Hello...", hello) : -1; }
+        Assert.True(SpinWait.SpinUntil(() => Fetched() > 0, 7000), _peer.Output.Substring(from));
         JsonObject messages = await WaitForMessages(first, second);
 
         foreach (var entry in messages.Where(m => (string?)m.Value!["message"] == first || (string?)m.Value!["message"] == second))
