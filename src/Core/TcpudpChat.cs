@@ -82,11 +82,11 @@ public class TcpudpChat
                 {
                     //wait for a response
                     Console.WriteLine("Waiting for broadcast");
-                    var app = udpListener.Receive(ref remoteIpEndPoint);
+                    var receivedData = udpListener.Receive(ref remoteIpEndPoint);
                     
                     _ipEndPoints.Add(remoteIpEndPoint);
                     Console.WriteLine($"Received broadcast from {remoteIpEndPoint} :");
-                    Console.WriteLine($" {Encoding.ASCII.GetString(app, 0, app.Length)}");
+                    Console.WriteLine($" {Encoding.ASCII.GetString(receivedData, 0, receivedData.Length)}");
                     //sending response to the other peer back
                     
                     Console.WriteLine("send response");
@@ -203,12 +203,12 @@ public class TcpudpChat
         sendRemoteIpEndPoint.Port = 9876;
         
         Console.WriteLine($"Sending TCP Hello...");
-        var app = new TcpClient();
+        var tcpClient = new TcpClient();
         try
         {
-            app.Connect(sendRemoteIpEndPoint);
+            tcpClient.Connect(sendRemoteIpEndPoint);
             
-            using var stream = app.GetStream();
+            using var stream = tcpClient.GetStream();
             byte[] response = Encoding.ASCII.GetBytes($"{{\"command\":\"hello\",\"peer_id\":\"" + PeerId + "\"}");
          
             Console.WriteLine("#############TCP Hello Sent###########");
