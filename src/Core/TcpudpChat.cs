@@ -73,7 +73,6 @@ public class TcpudpChat
             var stopwatch = new Stopwatch();
             stopwatch.Start();
         
-            List<string> messages = new List<string>();
             while (true)
             {
                 //lets start a server and if messages are coming from other devices lets just respond
@@ -101,8 +100,6 @@ public class TcpudpChat
 
                     if (stopwatch.ElapsedMilliseconds > 5000)
                     {
-                        CancellationTokenSource cts = new CancellationTokenSource();
-                        cts.CancelAfter(TimeSpan.FromSeconds(5));
                         
                         Console.WriteLine($"--- Sending data to broadcast ---");
                         Console.WriteLine($"{discoveryBroadcast} Line 68");
